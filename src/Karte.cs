@@ -300,7 +300,7 @@ public sealed class Karte : UserControl
 
         foreach (Stimmung s in oben)
         {
-            Border chip = Bauteile.Chip(f, s.Beschriftung, s.Id == stand.Preset, klein: false);
+            Border chip = Bauteile.Chip(f, s.Beschriftung, s.Id == stand.Preset, mehr: false);
             // The active chip gets no click handler, so clicking it sends nothing.
             if (s.Id != stand.Preset) Bauteile.BeiKlick(chip, () => Befehl("preset", s.Id));
             reihen.Children.Add(chip);
@@ -313,7 +313,7 @@ public sealed class Karte : UserControl
         if (unten.Count > 0)
         {
             Border chip = Bauteile.Chip(f, unterAktiv?.Beschriftung ?? "weitere",
-                                        gewaehlt: unterAktiv is not null, klein: true);
+                                        an: unterAktiv is not null, mehr: true);
             var menue = new MenuFlyout { Placement = PlacementMode.BottomEdgeAlignedLeft };
             foreach (Stimmung s in unten)
             {
@@ -494,7 +494,7 @@ public sealed class Karte : UserControl
         // between levels.
         var warn = new StackPanel { MinHeight = 22 };
         if (Stufen[i] == "studio")
-            warn.Children.Add(Bauteile.Warnung(f, "Bei Video hörbar versetzt zum Bild.", top: 8));
+            warn.Children.Add(Bauteile.Warnung(f, "Bei Video hörbar versetzt zum Bild.", oben: 8));
         block.Children.Add(warn);
         return block;
     }

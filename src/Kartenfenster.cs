@@ -152,7 +152,7 @@ internal static class Programm
 
         Aufbau(AppBuilder.Configure<App>()
             .UsePlatformDetect())
-            .AfterSetup(_ => _ = Lauschen(tuer))
+            .AfterSetup(b => _ = Lauschen(tuer))
             .StartWithClassicDesktopLifetime(args);
         return 0;
     }

@@ -43,7 +43,7 @@ internal static class Vorschau
             new Ausgabe("47", "alsa_output.pci-0000_00_1f.3.analog-stereo",
                         "Eingebautes Audio Analog Stereo", true),
         },
-        Messung = an ? new Erkannt(437.5, -9.9, true, 0.87) : null,
+        Messung = an ? new Erkannt(437.5, -9.9, true, 0.87, -9.9) : null,
     };
 
     /// <summary>

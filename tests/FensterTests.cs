@@ -20,6 +20,8 @@ public class FensterTests
         Klick(Text(w, "Beenden"));
         await Warten(() => !w.IsVisible);
         Assert.False(Lies().Laeuft);
+        // Closing switches off the detection that the window switched on.
+        await Warten(() => !Lies().Erkennen);
     }
 
     [AvaloniaFact]

@@ -66,12 +66,11 @@ public static class Hilfen
     }
 
     /// Runs the built program as a user would and gives its exit code.
-    public static int Starte(IDictionary<string, string>? umgebung, params string[] argumente)
+    public static int Starte(params string[] argumente)
     {
         var si = new ProcessStartInfo("dotnet") { UseShellExecute = false };
         si.ArgumentList.Add(typeof(Karte).Assembly.Location);
         foreach (var a in argumente) si.ArgumentList.Add(a);
-        foreach (var (k, v) in umgebung ?? new Dictionary<string, string>()) si.Environment[k] = v;
         using var p = Process.Start(si)!;
         Assert.True(p.WaitForExit(60_000), "Programm endet nicht");
         return p.ExitCode;

@@ -1,4 +1,6 @@
 // Jobs 7 and 8: the starts without a window, and a second start handing over to the first.
+using System.Buffers.Binary;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Net.Sockets;
 using Xunit;
@@ -12,11 +14,11 @@ public class StartTests
     public void VorschauUndSchriftprobe()
     {
         var png = Path.Combine(Ordner, "karte.png");
-        Assert.Equal(0, Starte(null, "--kartenvorschau", png, "dunkel", "an"));
+        Assert.Equal(0, Starte("--kartenvorschau", png, "dunkel", "an"));
         var kopf = File.ReadAllBytes(png)[16..24];
-        Assert.Equal((680, 1642), (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(kopf),
-                                   System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(kopf.AsSpan(4))));
-        Assert.Equal(0, Starte(null, "--schriftprobe"));
+        Assert.Equal((680, 1642), (BinaryPrimitives.ReadInt32BigEndian(kopf),
+                                   BinaryPrimitives.ReadInt32BigEndian(kopf.AsSpan(4))));
+        Assert.Equal(0, Starte("--schriftprobe"));
     }
 
     [Fact]

@@ -2,7 +2,6 @@
 using System.Buffers.Binary;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Net.Sockets;
 using Xunit;
 using static Cysalix.Karte.Tests.Hilfen;
 

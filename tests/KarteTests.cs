@@ -11,7 +11,6 @@ namespace Cysalix.Karte.Tests;
 public class KarteTests
 {
     private readonly List<string> folgen = new();
-    private readonly List<MenuItem> eintraege = new();
     private Karte karte = null!;
     private Window fenster = null!;
 
@@ -27,7 +26,6 @@ public class KarteTests
         };
         fenster = new Window { Content = karte, Width = 340, Height = 821 };
         fenster.Show();
-        Dispatcher.UIThread.RunJobs();
     }
 
     private static Stand Gelesen() { Frisch(); return Lies(); }
@@ -37,17 +35,18 @@ public class KarteTests
     private void Schalter(int nummer) =>
         Hilfen.Klick(karte.GetVisualDescendants().OfType<Border>().Where(b => b.Width == 37).ElementAt(nummer));
 
-    private async Task Waehle(string kopf)
+    /// Opens the menu under the text kopf and clicks the entry that starts with eintrag.
+    private async Task Waehle(string kopf, string eintrag)
     {
-        eintraege.Clear();
+        var eintraege = new List<MenuItem>();
         using var beobachter = Control.LoadedEvent.AddClassHandler<MenuItem>((m, _) => eintraege.Add(m));
         Klick(kopf);
         await Warten(() => eintraege.Count > 0);
-        Hilfen.Klick(eintraege.First(m => m.Header is string h && h.StartsWith(kopf == "weitere" ? "174" : "USB")));
+        Hilfen.Klick(eintraege.First(m => m.Header is string h && h.StartsWith(eintrag)));
     }
 
     [AvaloniaFact]
-    public async Task SchalterStartetOderStelltAufDurchgang()
+    public void SchalterStartetOderStelltAufDurchgang()
     {
         var stand = Gelesen();
         Aufstellen(stand);
@@ -65,7 +64,7 @@ public class KarteTests
         var stand = Gelesen();
         Aufstellen(stand);
         Klick("528 Hz");
-        await Waehle("weitere");
+        await Waehle("weitere", "174 Hz");
         Klick("Freier A4");
         Assert.Equal(new[] { "preset 528", "preset 174", "a4 432.0" }, folgen);
 
@@ -84,7 +83,7 @@ public class KarteTests
     {
         Aufstellen(Gelesen());
         Klick("Schnell");
-        await Waehle("Eingebautes Audio Analog Stereo");
+        await Waehle("Eingebautes Audio Analog Stereo", "USB-Kopfhörer");
         Schalter(1);
         Schalter(2);
         Schalter(3);

@@ -30,7 +30,6 @@ public class TunerTests
         Assert.True(s.Laeuft);
         Assert.Equal((0.0, 440.0, null, "studio", "432"), (s.Faktor, s.A4, s.Rate, s.Engine, s.Preset));
         Assert.Same(bekannt, s.Stimmungen);
-        Frisch();
     }
 
     [Fact]

@@ -199,9 +199,12 @@ public sealed class Karte : UserControl
     /// Loads a file from the Bilder folder of this assembly's avares resources. A new Bitmap is
     /// created on each call.
     /// </summary>
-    private static Bitmap Bild(string name) =>
-        new Bitmap(AssetLoader.Open(
-            new Uri($"avares://{Assembly.GetExecutingAssembly().GetName().Name}/Bilder/" + name)));
+    private static Bitmap Bild(string name)
+    {
+        using var strom = AssetLoader.Open(
+            new Uri($"avares://{Assembly.GetExecutingAssembly().GetName().Name}/Bilder/" + name));
+        return new Bitmap(strom);
+    }
 
     /// <summary>Das Markenzeichen als blasses Wasserzeichen hinter der Karte.</summary>
     private static Control Wasserzeichen(Farben f)

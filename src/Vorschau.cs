@@ -82,7 +82,7 @@ internal static class Vorschau
         // card is built and rendered.
         Application.Current!.RequestedThemeVariant =
             art == "dunkel" ? ThemeVariant.Dark : ThemeVariant.Light;
-        using var bild = Zeichne(new Karte(Probestand(an)), 340, 821);
+        using var bild = Zeichne(new Karte(Probestand(an)), Kartenfenster.Breite, Kartenfenster.Hoehe);
         bild.Save(datei);
         Console.WriteLine($"{datei}: {bild.PixelSize.Width}×{bild.PixelSize.Height}, {art}, {(an ? "an" : "aus")}");
         return 0;
@@ -109,7 +109,7 @@ internal static class Vorschau
             return ms.ToArray();
         }
         Starten();
-        var inter = Pixel("avares://cysalix-karte/Schrift#Inter");
+        var inter = Pixel(Programm.Inter);
         var dejavu = Pixel("DejaVu Sans");
         // Identical encoded bytes mean the Inter request drew exactly like DejaVu Sans, which is
         // reported with exit code 1.

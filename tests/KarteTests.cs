@@ -24,7 +24,7 @@ public class KarteTests
                 return Task.CompletedTask;
             },
         };
-        fenster = new Window { Content = karte, Width = 340, Height = 821 };
+        fenster = new Window { Content = karte, Width = Kartenfenster.Breite, Height = Kartenfenster.Hoehe };
         fenster.Show();
     }
 

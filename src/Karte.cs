@@ -127,7 +127,7 @@ public sealed class Karte : UserControl
     {
         get
         {
-            Version? v = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+            Version? v = Assembly.GetExecutingAssembly().GetName().Version;
             return v is null ? "v?" : $"v{v.Major}.{v.Minor}.{v.Build}";
         }
     }
@@ -168,9 +168,6 @@ public sealed class Karte : UserControl
         var wurzel = new Grid();
         wurzel.Children.Add(Wasserzeichen(f));
 
-        // The footer is built early but added last, so it lies above the content and watermark.
-        var fuss = Fuss(f);
-
         var karteInhalt = new StackPanel();
         karteInhalt.Children.Add(Kopf(f));
         var kartenkoerper = new StackPanel { Margin = new Thickness(26, 0) };
@@ -191,7 +188,7 @@ public sealed class Karte : UserControl
         karteInhalt.Children.Add(kartenkoerper);
 
         wurzel.Children.Add(karteInhalt);
-        wurzel.Children.Add(fuss);
+        wurzel.Children.Add(Fuss(f));
         Content = wurzel;
     }
 
@@ -251,13 +248,12 @@ public sealed class Karte : UserControl
         });
         zeile.Children.Add(text);
 
-        var band = new Border
+        return new Border
         {
             Margin = new Thickness(10, 0), Height = 55,
             Background = Bauteile.Pinsel(Farben.Kopfband),
             Child = zeile,
         };
-        return band;
     }
 
     private void Einschalten(bool an)

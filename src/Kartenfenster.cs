@@ -240,7 +240,7 @@ internal static class Programm
             {
                 // No data is read: the connection is closed at once, and its arrival alone raises
                 // the window.
-                using var behalten = await tuer.AcceptAsync();
+                using var verbindung = await tuer.AcceptAsync();
             }
             // Geschlossen mit der Anwendung — kein Abgang ins Schweigen.
             catch (Exception e) when (e is SocketException or ObjectDisposedException) { break; }
